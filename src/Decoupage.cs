@@ -20,6 +20,16 @@ namespace TriMusiqueFacile
         public string Artiste = "";
     }
 
+    /// Les tags écrits sur une piste découpée ou convertie
+    public sealed class Infos
+    {
+        public string Titre = "";
+        public string Artiste = "";
+        public string ArtisteAlbum = "";
+        public string Album = "";
+        public int Annee;
+    }
+
     public sealed class AlbumUnFichier
     {
         public string Titre = "";

@@ -1,5 +1,8 @@
 namespace TriMusiqueFacile;
 
+// Ce que le trieur vient de faire d'un fichier.
+public enum Genre { Karaoke, Musique, Doublon, Image, Liste, Erreur }
+
 // Un événement du journal : chaque action du trieur laisse une trace noir sur blanc.
 public sealed class Evenement
 {

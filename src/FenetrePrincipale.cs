@@ -11,11 +11,11 @@ namespace TriMusiqueFacile;
 /// </summary>
 public sealed class FenetrePrincipale : Form
 {
-    private static readonly Color Encre = Color.FromArgb(28, 32, 44);
-    private static readonly Color Corail = Color.FromArgb(226, 92, 70);
+    internal static readonly Color Encre = Color.FromArgb(28, 32, 44);
+    internal static readonly Color Corail = Color.FromArgb(226, 92, 70);
     private static readonly Color Vert = Color.FromArgb(46, 160, 98);
     private static readonly Color Gris = Color.FromArgb(120, 126, 140);
-    private static readonly Color Fond = Color.FromArgb(246, 245, 242);
+    internal static readonly Color Fond = Color.FromArgb(246, 245, 242);
 
     private readonly Reglages R;
     private readonly Journal J;
@@ -283,6 +283,14 @@ public sealed class FenetrePrincipale : Form
         Controls.Add(entete);
     }
 
+    // Le Windows Forms de Mono n'a pas LogicalToDeviceUnits : la valeur logique sert alors telle quelle.
+    private new int LogicalToDeviceUnits(int valeur)
+    {
+        try { return BaseLogicalToDeviceUnits(valeur); }
+        catch (MissingMethodException) { return valeur; }
+    }
+    private int BaseLogicalToDeviceUnits(int valeur) => base.LogicalToDeviceUnits(valeur);
+
     private void Ligne(TableLayoutPanel t, int rang, string nom, Label chemin, Func<string> dossier)
     {
         var n = new Label { Text = nom, AutoSize = true, Font = new Font("Segoe UI Semibold", 10.5F), ForeColor = Encre, Margin = new Padding(0, 6, 0, 0) };
@@ -296,7 +304,7 @@ public sealed class FenetrePrincipale : Form
         t.Controls.Add(n, 0, rang); t.Controls.Add(chemin, 1, rang); t.Controls.Add(ouvrir, 2, rang);
     }
 
-    private static Button Bouton(string texte, bool principal, EventHandler clic)
+    internal static Button Bouton(string texte, bool principal, EventHandler clic)
     {
         var b = new Button
         {
@@ -378,7 +386,7 @@ public sealed class FenetrePrincipale : Form
                 // refresh light.
                 fichiers = Directory.EnumerateFiles(dossier, "*", new EnumerationOptions
                 { RecurseSubdirectories = true, IgnoreInaccessible = true })
-                    .Where(f => !f.Contains(@"\Déjà rangés\", StringComparison.OrdinalIgnoreCase)).Take(3000).ToList();
+                    .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}Déjà rangés{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase)).Take(3000).ToList();
             }
             catch { continue; }
             foreach (var f in fichiers)
@@ -492,7 +500,7 @@ public sealed class FenetrePrincipale : Form
 
     private void RangerAutre()
     {
-        using var choix = new FolderBrowserDialog { Description = "Quel dossier veux-tu ranger ?", UseDescriptionForTitle = true };
+        using var choix = new FolderBrowserDialog { Description = "Quel dossier veux-tu ranger ?" };
         if (choix.ShowDialog(this) != DialogResult.OK) return;
         string dossier = choix.SelectedPath;
         // A folder inside the Karaoke or Music destination is refused.
@@ -529,7 +537,7 @@ public sealed class FenetrePrincipale : Form
         bilan.Text = "Lecture de la liste…";
         Cursor = Cursors.WaitCursor;
         // This runs on the UI thread, so the window stays frozen while a large list is read.
-        int nouveaux = Marques.ApprendreDe(choix.FileName, fusionner: true);
+        int nouveaux = Marques.ApprendreDe(choix.FileName, remplacer: true);
         Cursor = Cursors.Default;
         Bilan();
         MessageBox.Show(this, nouveaux > 0

@@ -133,9 +133,9 @@ public sealed class Journal
     /// </summary>
     public void RemplacerRacine(string ancien, string nouveau)
     {
-        // The trailing backslash stops "C:\Music" from matching "C:\Music2\...".
-        string ba = Path.GetFullPath(ancien).TrimEnd('\\') + "\\";
-        string nv = Path.GetFullPath(nouveau).TrimEnd('\\') + "\\";
+        // The trailing separator stops "C:\Music" from matching "C:\Music2\...".
+        string ba = Path.GetFullPath(ancien).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string nv = Path.GetFullPath(nouveau).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         lock (verrou)
         {
             string R(string p) => p.StartsWith(ba, StringComparison.OrdinalIgnoreCase) ? nv + p.Substring(ba.Length) : p;

@@ -183,10 +183,10 @@ public static class Outils
     public static bool EstDans(string chemin, string dossier)
     {
         if (string.IsNullOrEmpty(dossier)) return false;
-        // Both sides get exactly one trailing backslash, so a path equal to the folder also counts
+        // Both sides get exactly one trailing separator, so a path equal to the folder also counts
         // as inside.
-        string c = Path.GetFullPath(chemin).TrimEnd('\\') + "\\";
-        string d = Path.GetFullPath(dossier).TrimEnd('\\') + "\\";
+        string c = Path.GetFullPath(chemin).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string d = Path.GetFullPath(dossier).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return c.StartsWith(d, StringComparison.OrdinalIgnoreCase);
     }
 

@@ -79,3 +79,13 @@ static class Program
         return 0;
     }
 }
+
+// Sur .NET Framework, le SDK ne génère pas ApplicationConfiguration : la voici à la main.
+static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
