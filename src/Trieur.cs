@@ -163,11 +163,12 @@ public sealed class Trieur
         string? cue = Decoupage.CuePour(f, voisins);
         AlbumUnFichier? album = Decoupage.Lire(f, cue);
         if (album is not null) return Album(f, cue, album, i, dossier, cree, pris, musique);
+        bool convertir = Outils.Ext(f) == ".flac" && R.ConvertitLesFlac;
+        if (convertir) FfmpegPresent();
         string cible = Path.Combine(R.DossierMusique, Outils.NomValide(Premier(i.ArtisteAlbum, i.Artiste, "Artiste inconnu")), Outils.NomValide(Premier(i.Album, "Sans album")));
         musique[Path.GetDirectoryName(f)!] = cible;
-        if (Outils.Ext(f) == ".flac" && R.ConvertitLesFlac)
+        if (convertir)
         {
-            FfmpegPresent();
             return Temporaire(t =>
             {
                 string mp3 = Decoupage.Extraire(f, new PisteAlbum { Numero = piste }, total, i, R.QualiteMp3, t, out string erreur) ?? throw new IOException(erreur);
