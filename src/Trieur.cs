@@ -115,7 +115,7 @@ public sealed class Trieur
         {
             // Une liste de serveur : ses dossiers sont appris, elle part dans « Déjà rangés ».
             int appris = Marques.ApprendreDe(f);
-            string fin = Deplacer(f, Outils.Unique(Path.Combine(dossier, DejaRanges, Path.GetFileName(f))), cree);
+            string fin = DeCote(f, Path.Combine(dossier, DejaRanges), cree);
             Signaler(Genre.Liste, f, fin, $"{appris} disques de karaoké appris");
             return 1;
         }
@@ -305,14 +305,17 @@ public sealed class Trieur
         return fin;
     }
 
+    // Mis de côté dans « Déjà rangés » (ou ses Doublons), sous un nom libre.
+    private string DeCote(string f, string dossier, bool cree) => Deplacer(f, Outils.Unique(Path.Combine(dossier, Path.GetFileName(f))), cree);
+
     private void Doublon(string f, string dossier, bool cree) =>
-        Signaler(Genre.Doublon, f, Deplacer(f, Outils.Unique(Path.Combine(dossier, DejaRanges, "Doublons", Path.GetFileName(f))), cree));
+        Signaler(Genre.Doublon, f, DeCote(f, Path.Combine(dossier, DejaRanges, "Doublons"), cree));
 
     // Un original zippé, converti, coupé ou ouvert : « Déjà rangés », ou la corbeille.
     private void Original(string f, string dossier, bool cree)
     {
         if (cree) return;   // sorti d'une archive : il part avec le dossier de travail
-        if (!R.OriginauxALaCorbeille) { Deplacer(f, Outils.Unique(Path.Combine(dossier, DejaRanges, Path.GetFileName(f))), false); return; }
+        if (!R.OriginauxALaCorbeille) { DeCote(f, Path.Combine(dossier, DejaRanges), false); return; }
         FileSystem.DeleteFile(f, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
         J.Ajouter("Corbeille", f, "");
         lock (verrou) etats.Remove(f);
