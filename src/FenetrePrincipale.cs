@@ -466,7 +466,7 @@ public sealed class FenetrePrincipale : Form
             // The destination name is preferred. An error event with no destination shows the
             // source file name.
             texte = Path.GetFileName(e.Destination.Length > 0 ? e.Destination : e.Fichier);
-            string dossier = Path.GetDirectoryName(e.Destination) ?? "";
+            string dossier = e.Destination.Length > 0 ? Path.GetDirectoryName(e.Destination) ?? "" : "";
             if (dossier.Length > 0)
                 texte += "\n→ " + Path.GetFileName(Path.GetDirectoryName(dossier)) + "\\" + Path.GetFileName(dossier);
         }
