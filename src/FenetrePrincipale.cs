@@ -447,7 +447,8 @@ public sealed class FenetrePrincipale : Form
             }
             else
             {
-                liste.Items.Add(new ListViewItem(new[] { v.Affiche, taille, v.Etat }) { Tag = v.Chemin, ForeColor = v.Couleur });
+                // Notée aussitôt : un fichier vu par deux dossiers surveillés emboîtés n'a qu'une ligne.
+                existantes[v.Chemin] = liste.Items.Add(new ListViewItem(new[] { v.Affiche, taille, v.Etat }) { Tag = v.Chemin, ForeColor = v.Couleur });
             }
         }
         liste.EndUpdate();

@@ -76,6 +76,8 @@ public static class Marques
     private static readonly Dictionary<string, string> Disques = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, string> Series = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private static readonly object Verrou = new object();
+    // Le fichier appris existe mais n'a pas pu être lu : il n'est pas remplacé.
+    private static bool FichierIllisible;
 
     // Suffixe de doublon en fin de nom : « ... - Titre (2) ».
     private static readonly Regex Copie = new Regex(@"\s*\((\d{1,2})\)\s*$");
@@ -103,8 +105,8 @@ public static class Marques
         lock (Verrou)
         {
             // The tables are cleared before reading, so a missing or unreadable file leaves them
-            // empty and only the built-in brands are used.
-            Disques.Clear(); Series.Clear();
+            // empty and only the built-in brands are used; an unreadable one is not overwritten.
+            Disques.Clear(); Series.Clear(); FichierIllisible = false;
             try
             {
                 if (!File.Exists(FichierAppris)) return;
@@ -120,13 +122,14 @@ public static class Marques
                     }
                 }
             }
-            catch { /* pas de table apprise, on repart de la sienne */ }
+            catch { FichierIllisible = true; /* pas de table apprise, on repart de la sienne */ }
         }
     }
 
     // Appelé avec le verrou pris.
     private static void Sauver()
     {
+        if (FichierIllisible) throw new IOException("karaokes-appris.txt n'a pas pu être lu : il n'est pas remplacé.");
         var sb = new StringBuilder();
         foreach (var kv in Series.OrderBy(k => k.Key)) sb.Append("S|").Append(kv.Key).Append('|').Append(kv.Value).Append('\n');
         foreach (var kv in Disques.OrderBy(k => k.Key)) sb.Append("D|").Append(kv.Key).Append('|').Append(kv.Value).Append('\n');
@@ -350,12 +353,12 @@ public static class Marques
         while ((l = r.ReadLine()) != null)
         {
             // Entête de dossier : « C:\… ».
-            if (l.Length > 2 && l[1] == ':' && EnteteDossier.IsMatch(l))
+            if (EnteteDossier.IsMatch(l))
             {
                 racine = Relatif(l);
                 montres.Clear();
             }
-            else if (racine != null && l.Length > 0 && l[0] == '!')
+            else if (racine != null && l.TrimStart().StartsWith("!", StringComparison.Ordinal))
             {
                 var m = LigneFichier.Match(l);
                 if (!m.Success) continue;

@@ -6,7 +6,7 @@ public sealed class Surveillant : IDisposable
 {
     private readonly Reglages R;
     public volatile bool Bloque;     // pendant une réparation à la main
-    private volatile bool demandeManuelle;
+    private int demandeManuelle;
     public event Action<int>? TourDemandeFini;
     private int occupe;
     private DateTime dernierTourComplet = DateTime.MinValue;
@@ -46,12 +46,12 @@ public sealed class Surveillant : IDisposable
     }
 
     public void Maintenant() => aFaire = true;
-    public void Demander() { demandeManuelle = true; aFaire = true; }  // une demande à la main : elle range même en veille
+    public void Demander() { Interlocked.Exchange(ref demandeManuelle, 1); aFaire = true; }  // une demande à la main : elle range même en veille
 
     private void Tour()
     {
         if (Bloque || !R.PremierLancementFait) return;
-        bool manuel = demandeManuelle;
+        bool manuel = Volatile.Read(ref demandeManuelle) == 1;
         if (!R.SurveillanceActive && !manuel) return;         // en veille, rien ne se range tout seul
         // Rien de signalé : un tour complet au plus chaque minute.
         if (!aFaire && DateTime.Now - dernierTourComplet < TimeSpan.FromMinutes(1)) return;
@@ -60,7 +60,7 @@ public sealed class Surveillant : IDisposable
         int ramasse = 0;
         // Flags are cleared before the work, so events that come in during a pass cause another
         // pass.
-        try { aFaire = false; demandeManuelle = false; dernierTourComplet = DateTime.Now;
+        try { aFaire = false; manuel |= Interlocked.Exchange(ref demandeManuelle, 0) == 1; dernierTourComplet = DateTime.Now;
             foreach (string d in R.DossiersSurveilles.ToList())
                 ramasse += T.Ranger(d, Pret);
         }

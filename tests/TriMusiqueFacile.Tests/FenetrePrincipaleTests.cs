@@ -18,4 +18,17 @@ public class FenetrePrincipaleTests : Dossier
         var aAnnoncer = (List<Evenement>)typeof(FenetrePrincipale).GetField("aAnnoncer", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
         Assert.Empty(aAnnoncer);
     }
+
+    [Fact]
+    public void UnFichierVuParDeuxDossiersSurveillesNaQuUneLigne()
+    {
+        string films = Path.Combine(Racine, "Films");
+        Ecrire(Path.Combine("Films", "vacances.mkv"), "vidéo");
+        new Reglages { DossiersSurveilles = [Racine, films], DossierKaraoke = Path.Combine(Racine, "k"), DossierMusique = Path.Combine(Racine, "m") }.Enregistrer();
+        using var f = new FenetrePrincipale(cache: true);
+        Appeler(f, "Rafraichir");
+        Appeler(f, "Rafraichir");
+        var liste = (ListView)typeof(FenetrePrincipale).GetField("liste", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
+        Assert.Single(liste.Items);
+    }
 }

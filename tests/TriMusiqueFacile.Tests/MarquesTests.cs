@@ -49,6 +49,14 @@ public class MarquesTests : Dossier
         Assert.Equal(1, Marques.ApprendreDe(Ecrire("autre.txt", Liste.Replace("Sunfly Hits", "Sunfly")), remplacer: true));
         Marques.Charger();
         Assert.Equal("Sunfly\\SF-301 Disque", Marques.Chemin(Marques.Decouper("SF-301-01 - A - B")));
+        // Entêtes et lignes de fichier en retrait.
+        Assert.Equal(1, Marques.ApprendreDe(Ecrire("retrait.txt", "  " + Liste.Replace("SF-30", "YY-30").Replace("\r\n!", "\r\n    !"))));
+        // Un fichier appris illisible au chargement n'est pas écrasé par la liste suivante.
+        using (new FileStream(Path.Combine(Reglages.DossierAppli, "karaokes-appris.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Marques.Charger();
+        Marques.ApprendreDe(Ecrire("suivante.txt", Liste.Replace("SF-30", "WW-30")));
+        Marques.Charger();
+        Assert.Equal("Sunfly\\SF-301 Disque", Marques.Chemin(Marques.Decouper("SF-301-01 - A - B")));
     }
 
     [Fact]
