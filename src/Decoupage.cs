@@ -327,9 +327,7 @@ namespace TriMusiqueFacile
         {
             erreur = "";
             bool desSource = qualite == "flac";
-            string ext = desSource
-                ? (Outils.Ext(audio) == ".flac" ? ".flac" : ".flac")
-                : ".mp3";
+            string ext = desSource ? ".flac" : ".mp3";
             // A random name keeps parallel or repeated extractions from overwriting each other in
             // the temp folder.
             string sortie = Path.Combine(dossierTemp, Guid.NewGuid().ToString("N") + ext);
