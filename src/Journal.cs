@@ -181,7 +181,7 @@ public sealed class Journal
         // One trash operation anywhere in the lot decides the fate of every created file in it.
         bool corbeille = l.Ops.Any(o => o.Type == "Corbeille");
         int moves = 0, ratees = 0;
-        var dossiersToubles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var dossiersTouches = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // À l'envers : la dernière chose faite est la première à défaire.
         for (int i = l.Ops.Count - 1; i >= 0; i--)
@@ -197,7 +197,7 @@ public sealed class Journal
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(o.A));
                         File.Move(o.B, o.A);
-                        dossiersToubles.Add(Path.GetDirectoryName(o.B));
+                        dossiersTouches.Add(Path.GetDirectoryName(o.B));
                         moves++;
                         remisEnPlace?.Invoke(o.A);
                     }
@@ -208,7 +208,7 @@ public sealed class Journal
                     // Si les originaux sont à la corbeille, on le garde : c'est
                     // la seule copie qui reste.
                     File.Delete(o.B);
-                    dossiersToubles.Add(Path.GetDirectoryName(o.B));
+                    dossiersTouches.Add(Path.GetDirectoryName(o.B));
                 }
             }
             catch { ratees++; }
@@ -221,7 +221,7 @@ public sealed class Journal
             racinesProtegees.Where(r => !string.IsNullOrEmpty(r)).Select(r => Path.GetFullPath(r).TrimEnd('\\')),
             StringComparer.OrdinalIgnoreCase);
         // Longest paths first, so the deepest folders are handled first.
-        foreach (var d in dossiersToubles.OrderByDescending(x => x.Length))
+        foreach (var d in dossiersTouches.OrderByDescending(x => x.Length))
         {
             string dir = d;
             // Climbs from this folder toward the root while each folder exists, is empty and is

@@ -348,7 +348,7 @@ public static class Marques
         bool change = false;
         // Marque → dossier commun, et disques déjà vus sous l'entête en cours.
         var maisons = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var montres = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var vus = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string l;
         while ((l = r.ReadLine()) != null)
         {
@@ -356,7 +356,7 @@ public static class Marques
             if (EnteteDossier.IsMatch(l))
             {
                 racine = Relatif(l);
-                montres.Clear();
+                vus.Clear();
             }
             else if (racine != null && l.TrimStart().StartsWith("!", StringComparison.Ordinal))
             {
@@ -366,7 +366,7 @@ public static class Marques
                 if (cn.Serie.Length == 0) continue;
                 // Each disc is counted once per header, so hundreds of tracks from one disc do not
                 // widen the brand folder again and again.
-                if (montres.Add(cn.Disque))
+                if (vus.Add(cn.Disque))
                 {
                     lock (Verrou)
                     {

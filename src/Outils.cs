@@ -124,9 +124,9 @@ public static class Outils
         propre = Regex.Replace(propre, @"\s+", " ").Trim().TrimEnd('.', ' ');
         // Trimming again after the cut keeps a dot or space now at the end from slipping through.
         if (propre.Length > max) propre = propre[..max].TrimEnd('.', ' ');
-        string etage = propre.ToUpperInvariant();
+        string majuscules = propre.ToUpperInvariant();
         // Reserved device names get a suffix, so "com1" becomes "com1_".
-        if (etage is "CON" or "PRN" or "AUX" or "NUL" || Regex.IsMatch(etage, @"^(COM|LPT)\d$")) propre += "_";
+        if (majuscules is "CON" or "PRN" or "AUX" or "NUL" || Regex.IsMatch(majuscules, @"^(COM|LPT)\d$")) propre += "_";
         return propre.Length > 0 ? propre : "Inconnu";
     }
 

@@ -26,8 +26,8 @@ static class Program
             Application.Run(f);
             return 0;
         }
-        bool cherchePlusieurs = args.Contains("--capture");
-        using Mutex unique = new(true, cherchePlusieurs ? "TriMusiqueFacile-capture-" + Environment.ProcessId : "TriMusiqueFacile-une-seule-fois", out bool premier);
+        bool enCapture = args.Contains("--capture");
+        using Mutex unique = new(true, enCapture ? "TriMusiqueFacile-capture-" + Environment.ProcessId : "TriMusiqueFacile-une-seule-fois", out bool premier);
         if (!premier)
         {
             // A second launch signals the first copy to show itself, then exits.

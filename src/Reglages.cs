@@ -90,10 +90,10 @@ public sealed class Reglages
         List<string> dossiers = [];
         try
         {
-            string agenda = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NovaIRC", "novairc.ini");
-            if (File.Exists(agenda))
+            string ini = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NovaIRC", "novairc.ini");
+            if (File.Exists(ini))
             {
-                foreach (string l in File.ReadAllLines(agenda, System.Text.Encoding.UTF8))
+                foreach (string l in File.ReadAllLines(ini, System.Text.Encoding.UTF8))
                     if (l.StartsWith("downloaddir=", StringComparison.OrdinalIgnoreCase))
                     {
                         // 12 is the length of "downloaddir=".
