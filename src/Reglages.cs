@@ -58,7 +58,7 @@ public sealed class Reglages
             if (File.Exists(Fichier))
             {
                 // Any read or parse failure falls through to the defaults.
-                Reglages r = System.Text.Json.JsonSerializer.Deserialize<Reglages>(File.ReadAllText(Fichier, System.Text.Encoding.UTF8))!;
+                Reglages? r = System.Text.Json.JsonSerializer.Deserialize<Reglages>(File.ReadAllText(Fichier, System.Text.Encoding.UTF8));
                 if (r is not null)
                 {
                     // The old false boolean is carried over to the "flac" choice and then reset,
